@@ -1,0 +1,21 @@
+namespace CipherJSON
+{
+    public class EncodeParams
+    {
+        public int? SourceHandel { get; private set; }
+        public string SourceFile { get; private set; }
+        public string TargetFile { get; set; }
+        public string[] FieldsToEncode { get; set; }
+        public string[] BigFieldsToEncode { get; set; }
+
+        public void SetHandle(int handle)
+        {
+            SourceHandel = handle;
+        }
+
+        public void SetFile(string file)
+        {
+            SourceFile = file;
+        }
+    }
+}
