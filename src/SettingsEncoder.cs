@@ -157,7 +157,7 @@ namespace CipherJSON
         private static CryptedData EncryptBigSection(string rawData, string publicKeyString)
         {
             using var rsaAlg = RSA.Create();
-            var aesAlg = Aes.Create();
+            using var aesAlg = Aes.Create();
 
             aesAlg.GenerateKey();
             aesAlg.GenerateIV();
