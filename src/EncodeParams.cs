@@ -2,7 +2,7 @@ namespace CipherJSON
 {
     public class EncodeParams
     {
-        public int? SourceHandel { get; private set; }
+        public int? SourceHandle { get; private set; }
         public string SourceFile { get; private set; }
         public string TargetFile { get; set; }
         public string[] FieldsToEncode { get; set; }
@@ -10,7 +10,7 @@ namespace CipherJSON
 
         public void SetHandle(int handle)
         {
-            SourceHandel = handle;
+            SourceHandle = handle;
         }
 
         public void SetFile(string file)

@@ -54,8 +54,8 @@ namespace CipherJSON
         private static JObject ReadSettingsFile(EncodeParams encodeParams)
         {
             // if handle for settings json file was passed read from handle otherwise read it from a file
-            if (encodeParams.SourceHandel != null)
-                return ReadJsonFromHandle(encodeParams.SourceHandel.Value);
+            if (encodeParams.SourceHandle != null)
+                return ReadJsonFromHandle(encodeParams.SourceHandle.Value);
             if (!File.Exists(encodeParams.SourceFile))
                 throw new Exception($"File '{encodeParams.SourceFile}' not found!");
             // FileShare.None keeps other processes from opening the source while it is read.
@@ -82,8 +82,8 @@ namespace CipherJSON
             };
             // A first argument made only of digits is taken as an already-open file handle,
             // anything else as a path.
-            if (int.TryParse(args[0], out var handel))
-                encodeParams.SetHandle(handel);
+            if (int.TryParse(args[0], out var handle))
+                encodeParams.SetHandle(handle);
             else encodeParams.SetFile(args[0]);
 
             if (args.Length >= 4)
