@@ -172,16 +172,16 @@ namespace CipherJSON
             // encrypt data with AES key
             var data = Encoding.UTF8.GetBytes(rawData);
             byte[] encryptedData;
-            using (var csEncrypt = new MemoryStream())
+            using (var msEncrypt = new MemoryStream())
             {
-                using (var csBody = new CryptoStream(csEncrypt, aesAlg.CreateEncryptor(), CryptoStreamMode.Write))
+                using (var csBody = new CryptoStream(msEncrypt, aesAlg.CreateEncryptor(), CryptoStreamMode.Write))
                 {
                     csBody.Write(data, 0, data.Length);
                 }
 
                 // Read only after the CryptoStream is disposed, because disposal writes the final
                 // padded block.
-                encryptedData = csEncrypt.ToArray();
+                encryptedData = msEncrypt.ToArray();
             }
 
             // convert encrypted body content in base64 string
