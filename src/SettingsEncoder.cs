@@ -118,7 +118,7 @@ namespace CipherJSON
                 // The section's JSON text, as produced by ToString, is what gets encrypted and
                 // hashed, not the original file bytes.
                 var section = JObject.FromObject(EncryptBigSection(prop.ToString(), publicKeyStr));
-                prop?.Replace(section);
+                prop.Replace(section);
             }
         }
 
